@@ -105,6 +105,14 @@ namespace PieceBatcher
         public int VertexCount;
     }
 
+    // The run of one entry's triangles in a group's master index list.
+    internal struct RangeRef
+    {
+        public Entry E;
+        public int Start;
+        public int Count;
+    }
+
     internal sealed class Cell
     {
         public long Key;
