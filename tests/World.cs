@@ -39,6 +39,17 @@ namespace PieceBatcher.Tests
             Plugin.MinParts.Value = 2;
             Plugin.MaxVertices.Value = 100000;
             Plugin.CellSize.Value = 32f;
+            Plugin.Shaders.Value = "Custom/Piece";
+            Plugin.ExcludePrefabs.Value = ExcludedInFile;
+            Plugin.Verbose.Value = false;
+            Plugin.LoopProbes.Value = false;
+        }
+
+        public static WearNTear Piece(float x, float z, Material material = null)
+        {
+            WearNTear w = Host.Piece("wood_wall", new Vector3(x, 1f, z));
+            if (material != null) R(w.m_new).sharedMaterial = material;
+            return w;
         }
 
         private static IEnumerable<GameObject> Roots()
