@@ -66,25 +66,14 @@ namespace PieceBatcher.Tests
             Assert.Equal(IndexFormat.UInt32, m.indexFormat);
         }
 
-        private static WearNTear LodPiece(float x, Material lod0Extra, out Renderer far)
-        {
-            WearNTear w = World.Piece(x, 1f);
-            GameObject lod1 = Host.Part(w.gameObject, "lod1", Host.PieceMaterial);
-            far = World.R(lod1);
-            List<Renderer> lod0 = new List<Renderer> { World.R(w.m_new) };
-            if (lod0Extra != null) lod0.Add(World.R(Host.Part(w.gameObject, "trim", lod0Extra)));
-            w.gameObject.AddComponent<LODGroup>().SetLODs(new[] { new LOD(0.5f, lod0.ToArray()), new LOD(0.1f, new Renderer[] { World.R(lod1) }) });
-            return w;
-        }
-
         [Fact]
         public void LodGroupsMergeLod0AndHideTheRestOnlyWhenAllOfLod0IsAccepted()
         {
             World.Reset();
             Renderer far1, far2, far3;
-            WearNTear[] whole = { LodPiece(1f, null, out far1), LodPiece(3f, null, out far2) };
+            WearNTear[] whole = { World.LodPiece(1f, null, out far1), World.LodPiece(3f, null, out far2) };
             World.Piece(33f, 1f);
-            WearNTear partial = LodPiece(35f, new Material(Shader.Find("Custom/Other")), out far3);
+            WearNTear partial = World.LodPiece(35f, new Material(Shader.Find("Custom/Other")), out far3);
             World.Settle();
             Assert.True(whole.All(World.Merged));
             Assert.False(far1.enabled || far2.enabled);

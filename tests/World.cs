@@ -68,6 +68,17 @@ namespace PieceBatcher.Tests
             EngineStandIn.RunFrame();
         }
 
+        public static WearNTear LodPiece(float x, Material lod0Extra, out Renderer far)
+        {
+            WearNTear w = Piece(x, 1f);
+            GameObject lod1 = Host.Part(w.gameObject, "lod1", Host.PieceMaterial);
+            far = R(lod1);
+            List<Renderer> lod0 = new List<Renderer> { R(w.m_new) };
+            if (lod0Extra != null) lod0.Add(R(Host.Part(w.gameObject, "trim", lod0Extra)));
+            w.gameObject.AddComponent<LODGroup>().SetLODs(new[] { new LOD(0.5f, lod0.ToArray()), new LOD(0.1f, new Renderer[] { R(lod1) }) });
+            return w;
+        }
+
         public static MeshFilter[] Batches()
         {
             return UnityEngine.Object.FindObjectsByType<MeshFilter>(FindObjectsSortMode.None).Where(f => f.gameObject.name.StartsWith("PB_")).ToArray();
