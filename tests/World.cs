@@ -14,6 +14,18 @@ namespace PieceBatcher.Tests
     // Мир тестов, как его собирает пример: плагин грузится один раз на процесс, как в игре, с
     // конфигом, записанным до старта. Перед каждым тестом мир выгружается (ZNetScene.Shutdown),
     // лишние объекты удаляются, настройки возвращаются.
+    // работа скриптов Update: 1 мс каждый кадр
+    internal sealed class Busy : MonoBehaviour
+    {
+        private void Update()
+        {
+            System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
+            while (sw.Elapsed.TotalMilliseconds < 1.0)
+            {
+            }
+        }
+    }
+
     internal static class World
     {
         public const string ExcludedInFile = "excluded_piece";
