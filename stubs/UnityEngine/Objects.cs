@@ -129,18 +129,19 @@ namespace UnityEngine
         internal void DestroyTree()
         {
             if (m_dying) return;
+            Transform[] tree = GetComponentsInChildren<Transform>(true);
             Component[] all = GetComponentsInChildren<Component>(true);
-            foreach (Component c in all) c.gameObject.m_dying = true;
+            foreach (Transform t in tree) t.gameObject.m_dying = true;
             foreach (Component c in all)
                 if (c is MonoBehaviour b && b.isActiveAndEnabled) Engine.Send(b, "OnDisable");
             foreach (Component c in all)
                 if (c is MonoBehaviour b) Engine.Send(b, "OnDestroy");
             transform.SetParent(null, false);
-            foreach (Component c in all)
+            foreach (Component c in all) c.m_destroyed = true;
+            foreach (Transform t in tree)
             {
-                c.m_destroyed = true;
-                c.gameObject.m_destroyed = true;
-                s_all.Remove(c.gameObject);
+                t.gameObject.m_destroyed = true;
+                s_all.Remove(t.gameObject);
             }
         }
 
