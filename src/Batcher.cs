@@ -675,7 +675,7 @@ namespace PieceBatcher
             Cell cell = job.Cell;
 
             foreach (Entry e in cell.Entries)
-                if (e.Combined && !job.ToHide.ContainsKey(e)) Release(e);
+                if (e.Combined && (!job.ToHide.ContainsKey(e) || !SameRenderers(e.Hidden, job.ToHide[e]))) Release(e);
             foreach (Entry e in cell.Entries) e.Groups.Clear();
 
             List<Group> list = new List<Group>(job.Builders.Count);
