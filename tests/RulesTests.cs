@@ -67,15 +67,15 @@ namespace PieceBatcher.Tests
 
             // у склеенной детали добавилась принятая часть: пересборка скрывает обе и оставляет их в мешах
             Material trim = new Material(Shader.Find("Custom/Piece"));
-            WearNTear[] four = { World.Piece(97f, 1f), World.Piece(99f, 1f), World.Piece(101f, 1f) };
-            GameObject first = Host.Part(four[0].gameObject, "trim", trim);
-            Host.Part(four[1].gameObject, "trim", trim);
+            WearNTear[] walls = { World.Piece(97f, 1f), World.Piece(99f, 1f), World.Piece(101f, 1f) };
+            GameObject first = Host.Part(walls[0].gameObject, "trim", trim);
+            Host.Part(walls[1].gameObject, "trim", trim);
             World.Settle();
             WearNTear last = World.Piece(103f, 1f);
             Host.Part(last.gameObject, "trim", trim);
             World.Settle();
             int t = World.Triangles(Host.Cube).Count;
-            Assert.True(World.Merged(four[0]) && !World.R(first).enabled);
+            Assert.True(World.Merged(walls[0]) && !World.R(first).enabled);
             Assert.Equal(new[] { 3 * t, 4 * t }, World.Batches().Where(b => b.gameObject.name.StartsWith("PB_96_")).Select(b => World.Triangles(b.sharedMesh).Count).OrderBy(n => n));
         }
 
