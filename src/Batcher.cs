@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using UnityEngine;
-using Debug = System.Diagnostics.Debug;
 
 namespace PieceBatcher
 {
