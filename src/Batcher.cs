@@ -140,9 +140,9 @@ namespace PieceBatcher
             int last = s_entryList.Count - 1;
             if (e.Index >= 0 && e.Index <= last && ReferenceEquals(s_entryList[e.Index], e))
             {
-                Entry l = s_entryList[last];
-                s_entryList[e.Index] = l;
-                l.Index = e.Index;
+                Entry lastEntry = s_entryList[last];
+                s_entryList[e.Index] = lastEntry;
+                lastEntry.Index = e.Index;
                 s_entryList.RemoveAt(last);
             }
             else s_entryList.Remove(e);
@@ -443,17 +443,17 @@ namespace PieceBatcher
                 return true;
             }
 
-            bool r;
-            if (!s_prefabIneligible.TryGetValue(e.Prefab, out r))
+            bool ineligible;
+            if (!s_prefabIneligible.TryGetValue(e.Prefab, out ineligible))
             {
-                r = s_excludePrefabs.Contains(e.Prefab);
-                if (!r)
+                ineligible = s_excludePrefabs.Contains(e.Prefab);
+                if (!ineligible)
                     foreach (Type t in s_ineligibleTypes)
-                        if (e.Root.GetComponentInChildren(t, true) != null) { r = true; break; }
-                s_prefabIneligible[e.Prefab] = r;
+                        if (e.Root.GetComponentInChildren(t, true) != null) { ineligible = true; break; }
+                s_prefabIneligible[e.Prefab] = ineligible;
             }
-            e.Ineligible = r;
-            return r;
+            e.Ineligible = ineligible;
+            return ineligible;
         }
 
         private static void StartJob(Cell cell)
@@ -620,12 +620,12 @@ namespace PieceBatcher
                 if (!ok) continue;
                 MeshData d = MeshCache.Get(mesh);
                 if (!d.Ok) continue;
-                Matrix4x4 m2 = toCell * mr.transform.localToWorldMatrix;
+                Matrix4x4 localToCell = toCell * mr.transform.localToWorldMatrix;
                 GroupKey[] keys = new GroupKey[mats.Length];
                 for (int i = 0; i < mats.Length; i++) keys[i] = GroupKey.Of(mr, mats[i], d.Signature);
                 LODGroup own;
                 s_lod0.TryGetValue(mr, out own);
-                list.Add(new PartPlan { E = e, R = mr, D = d, M = m2, Nm = m2.inverse.transpose, Flip = m2.determinant < 0f, Keys = keys, Lod = own });
+                list.Add(new PartPlan { E = e, R = mr, D = d, M = localToCell, Nm = localToCell.inverse.transpose, Flip = localToCell.determinant < 0f, Keys = keys, Lod = own });
             }
             s_lod0.Clear();
             s_lodOther.Clear();

@@ -98,11 +98,11 @@ namespace PieceBatcher
             int gameLights = 0, gameShadowLights = 0;
             try
             {
-                var lights2 = HarmonyLib.AccessTools.Field(typeof(LightLod), "m_lights")?.GetValue(null) as System.Collections.Generic.HashSet<LightLod>;
+                var lodLights = HarmonyLib.AccessTools.Field(typeof(LightLod), "m_lights")?.GetValue(null) as System.Collections.Generic.HashSet<LightLod>;
                 var lightField = HarmonyLib.AccessTools.Field(typeof(LightLod), "m_light");
-                if (lights2 != null && lightField != null)
+                if (lodLights != null && lightField != null)
                 {
-                    foreach (var lod in lights2)
+                    foreach (var lod in lodLights)
                     {
                         if (lod == null) continue;
                         var l = lightField.GetValue(lod) as Light;
