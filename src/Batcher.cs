@@ -732,7 +732,7 @@ namespace PieceBatcher
         {
             Mesh m = new Mesh();
             m.name = "PieceBatcher";
-            m.indexFormat = b.Pos.Count > 65535 ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16;
+            m.indexFormat = b.Pos.Count > ushort.MaxValue ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16;
             m.SetVertices(b.Pos);
             int n = b.Pos.Count;
             if (b.Nrm.Count == n) m.SetNormals(b.Nrm);
