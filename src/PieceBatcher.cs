@@ -60,8 +60,8 @@ namespace PieceBatcher
         public Matrix4x4 Nm;         // inverse-transpose normal matrix
         public bool Flip;            // negative scale → winding reversal
         public GroupKey[] Keys;      // one per submesh actually drawn
-        public LODGroup Lod;         // for the extras fix
-        public bool Accepted;        // decided on the worker (filters, budget, verdict)
+        public LODGroup Lod;         // LODGroup whose LOD0 holds R; its other LODs are hidden with it
+        public bool Accepted;        // decided by StartJob (MinParts, whole LOD0)
     }
 
     // A piece (WearNTear instance) as tracked by the batcher.
@@ -88,9 +88,9 @@ namespace PieceBatcher
 
         public bool Excluded { get { return Highlighted || MaterialTouched || Ineligible || Moved; } }
 
-        // set by the worker job
+        // Parts cached by StartJob, Index set by Register
         public List<PartPlan> Parts;
-        public int Index;            // position in Cell.Entries (for swap-pop)
+        public int Index;            // position in Batcher's entry list (for swap-pop)
     }
 
     // One combined mesh instance = one material/state key inside one cell.
