@@ -693,7 +693,6 @@ namespace PieceBatcher
                 if (e.Wnt == null || !ReferenceEquals(e.Cell, cell)) continue;
                 HashSet<Renderer> lodExtra;
                 job.ToHideExtra.TryGetValue(e, out lodExtra);
-                if (e.Combined && !SameRenderers(e.Hidden, kv.Value)) Release(e);
                 if (!e.Combined)
                 {
                     e.Combined = true;
